@@ -19,6 +19,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using UnityEngine.Profiling;
 using Object = UnityEngine.Object;
+using Debug = UnityEngine.Debug;
 using HarmonyLib;
 
 namespace Doorstop // name fixed by Doorstop: it calls Doorstop.Entrypoint.Start() inside our DLL

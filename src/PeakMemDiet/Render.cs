@@ -80,7 +80,7 @@ namespace PeakMemDiet
             return p;
         }
 
-        static Type Find(string name)
+        internal static Type Find(string name)
         {
             Type t;
             if (types.TryGetValue(name, out t)) return t;

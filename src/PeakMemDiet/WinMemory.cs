@@ -15,7 +15,7 @@ namespace PeakMemDiet
     internal static class WinMemory
     {
         [StructLayout(LayoutKind.Sequential)]
-        struct MEMORYSTATUSEX
+        internal struct MEMORYSTATUSEX
         {
             public uint dwLength;
             public uint dwMemoryLoad;
@@ -49,7 +49,7 @@ namespace PeakMemDiet
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
+        internal static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
         [DllImport("kernel32.dll")]
         static extern IntPtr GetCurrentProcess();
