@@ -224,11 +224,11 @@ namespace UnityEngine
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
-            return new RenderTexture(width, height, depthBuffer, format);
+            return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer " + width + "x" + height };
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { return new RenderTexture(desc); }
+        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { return new RenderTexture(desc) { name = "TempBuffer " + desc.width + "x" + desc.height }; }
 
         public static void ReleaseTemporary(RenderTexture temp) { Destroy(temp); }
     }
