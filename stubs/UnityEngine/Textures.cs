@@ -181,7 +181,7 @@ namespace UnityEngine
     {
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits) : this()
         {
-            this.width = width; this.height = height; graphicsFormat = colorFormat; depthBufferBits = depthBufferBits; volumeDepth = 1;
+            this.width = width; this.height = height; graphicsFormat = colorFormat; this.depthBufferBits = depthBufferBits; volumeDepth = 1;
         }
 
         public int width { get; set; }
