@@ -92,6 +92,6 @@ namespace PeakMemDiet
         /// Integer division rounds down, so 1,572,864 bytes gives 1, and anything under 1 MB gives
         /// 0.
         /// </summary>
-        static string Mb(ulong bytes) { return (bytes / (1024UL * 1024UL)).ToString(); }
+        internal static string Mb(ulong bytes) { return (bytes / (1024UL * 1024UL)).ToString(); }
     }
 }
