@@ -193,6 +193,16 @@ public class JobTests
         s.CubemapMaxSize = 0;
         Play.Load("Level_1");
         Assert.Contains(Resources.FindObjectsOfTypeAll<Cubemap>(), c => c.width == 2048);
+        // A linear cubemap's copy is made sRGB, so the copy fails: it is destroyed, not kept on each pass.
+        Cubemap linear = new Cubemap(1024, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_UNorm, UnityEngine.Experimental.Rendering.TextureCreationFlags.MipChain) { name = "Linear" };
+        sky = new Material(Shader.Find("Skybox/Cubemap"));
+        sky.SetTexture("_Tex", linear);
+        log = Play.Logged(delegate { CubemapShrink.Run(256); CubemapShrink.Run(256); });
+        Assert.Equal(2, Play.Count(log, "cubemap \"Linear\": not shrunk (ArgumentException: Graphics.CopyTexture: formats differ"));
+        Assert.Same(linear, sky.GetTexture("_Tex"));
+        Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Cubemap>(), c => c.name.StartsWith("Linear ("));
+        UnityEngine.Object.Destroy(linear);
+        UnityEngine.Object.Destroy(sky);
     }
 
     [Fact]
@@ -220,6 +230,8 @@ public class JobTests
         Assert.Contains("big image asked for: RenderTexture 4096x4096 R16G16B16A16_SFloat, about 128 MB, by RenderTexture.GetTemporary\n", asked);
         Assert.Contains("\n    at LookSwitch.Make", asked);
         Assert.DoesNotContain("big image", Play.Load("Airport") + Play.Load("Level_1"));
+        UnityEngine.Object.Destroy(new Cubemap(2048, TextureFormat.RGBAHalf, false));
+        Assert.Contains("big image asked for: Cubemap 2048x2048x6 RGBAHalf, about 192 MB, by new Cubemap", File.ReadAllText(Play.LogFile));
         for (int i = 0; i < 45; i++) UnityEngine.Object.Destroy(new Texture2DArray(1024, 1024 + i, 16, TextureFormat.RGBA32, false));
         string log = File.ReadAllText(Play.LogFile);
         Assert.Contains("big image asked for: Texture2DArray 1024x1024x16 RGBA32, about 64 MB, by new Texture2DArray", log);
@@ -320,6 +332,7 @@ public class JobTests
         Assert.Equal(1, BigTextures.BytesPerTexel("RGBA_ETC2_UNorm"));
         Assert.Equal(0.25, BigTextures.BytesPerTexel("RGBA_ASTC8X8_SRGB"));
         Assert.Equal(8, BigAlloc.BytesPerTexel("ARGBHalf"));
+        Assert.Equal(4, BigAlloc.BytesPerTexel("Default"));
         string format;
         Cubemap cube = new Cubemap(512, TextureFormat.RGBAHalf, true);
         Texture3D volume = new Texture3D(64, 32, 16, TextureFormat.RGBA32, false);

@@ -83,15 +83,15 @@ namespace PeakMemDiet
                 + minMB + " MB or more");
         }
 
-        // First two parameters are width and height; RenderTextureDescriptor carries the
-        // sizes itself.
+        // First two parameters are width and height, or for a cubemap its width and format;
+        // RenderTextureDescriptor carries the sizes itself.
         private static bool Sized(MethodBase m)
         {
-            // Accepts the (int width, int height, ...) shape, e.g. Texture2D(int, int), or a
-            // descriptor as the first parameter.
+            // Accepts the (int width, int height, ...) shape, e.g. Texture2D(int, int), the
+            // cubemap's (int width, format, ...) shape, or a descriptor as the first parameter.
             ParameterInfo[] ps = m.GetParameters();
             if (ps.Length >= 2 && ps[0].ParameterType == typeof(int)
-                && ps[1].ParameterType == typeof(int)) return true;
+                && (ps[1].ParameterType == typeof(int) || m.DeclaringType.Name == "Cubemap")) return true;
             // The descriptor is matched by type name, so no reference to the type itself is
             // needed.
             return ps.Length >= 1 && ps[0].ParameterType.Name == "RenderTextureDescriptor";
@@ -115,19 +115,23 @@ namespace PeakMemDiet
                 bool mips = false;
                 ParameterInfo[] ps = __originalMethod.GetParameters();
                 string dn = __originalMethod.DeclaringType.Name;
-                // Sized guarantees that an int first argument means the second is an int too;
-                // anything else is the descriptor form.
+                // Sized guarantees that an int first argument means the second is an int too,
+                // or for a cubemap its format; anything else is the descriptor form.
                 if (__args[0] is int)
                 {
-                    w = (int)__args[0]; h = (int)__args[1];
+                    // Cubemap faces are square, so a cubemap's height is its width, and a
+                    // cubemap array's second int is its count of cubemaps.
+                    w = (int)__args[0];
+                    h = dn == "Cubemap" || dn == "CubemapArray" ? w : (int)__args[1];
                     // Texture3D and the array textures keep a count of layers; for a
                     // render texture there is no such argument and the second int is the
                     // filter mode, so it must not be read as a depth.
-                    if (dn == "Texture3D" || dn == "Texture2DArray" || dn == "CubemapArray")
+                    if (dn == "Texture3D" || dn == "Texture2DArray")
                         if (__args.Length > 2 && __args[2] is int) depth = Math.Max(1, (int)__args[2]);
+                    if (dn == "CubemapArray") depth = Math.Max(1, (int)__args[1]);
                     // Bounded by both arrays, then each extra argument is classified by parameter
-                    // type name and parameter name.
-                    for (int i = 2; i < __args.Length && i < ps.Length; i++)
+                    // type name and parameter name; a cubemap's start at its format.
+                    for (int i = dn == "Cubemap" ? 1 : 2; i < __args.Length && i < ps.Length; i++)
                     {
                         string tn = ps[i].ParameterType.Name;
                         string pn = ps[i].Name.ToLowerInvariant();
@@ -201,9 +205,9 @@ namespace PeakMemDiet
             // Underscored names such as R8G8B8A8_UNorm are priced by BigTextures.
             if (u.Contains("_"))
                 return BigTextures.BytesPerTexel(f);
-            // 32-bit formats with no channel marker: the packed colour forms and the
-            // depth/shadow formats are all four bytes.
-            if (u.Contains("111110") || u.Contains("2101010") || u == "DEPTH"
+            // 32-bit formats with no channel marker: the packed colour forms, the default
+            // colour format and the depth/shadow formats are all four bytes.
+            if (u.Contains("111110") || u.Contains("2101010") || u == "DEPTH" || u == "DEFAULT"
                 || u.Contains("SHADOWMAP")) return 4;
             // Otherwise treat any RGBA channels named in the format as being there.
             int channels = 0;

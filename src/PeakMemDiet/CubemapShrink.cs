@@ -97,11 +97,23 @@ namespace PeakMemDiet
                     // dropping 2 leaves 10, and a 512 copy has 10 (512 down to 1), so usable is
                     // 10.
                     int usable = Math.Min(small.mipmapCount, mipCount - levels);
-                    for (int face = 0; face < 6; face++)
-                        for (int k = 0; k < usable; k++)
-                            UnityEngine.Graphics.CopyTexture(c, face, levels + k, small, face, k);
-                    foreach (KeyValuePair<UnityEngine.Material, string> s in slots)
-                        s.Key.SetTexture(s.Value, small);
+                    try
+                    {
+                        for (int face = 0; face < 6; face++)
+                            for (int k = 0; k < usable; k++)
+                                UnityEngine.Graphics.CopyTexture(c, face, levels + k, small, face, k);
+                        foreach (KeyValuePair<UnityEngine.Material, string> s in slots)
+                            s.Key.SetTexture(s.Value, small);
+                    }
+                    catch (Exception)
+                    {
+                        // A failed copy serves nothing: slots already moved go back to the
+                        // original and the copy is destroyed, so a retry leaks no copy.
+                        foreach (KeyValuePair<UnityEngine.Material, string> s in slots)
+                            s.Key.SetTexture(s.Value, c);
+                        UnityEngine.Object.Destroy(small);
+                        throw;
+                    }
                     // Estimated before unloading, while the original still exists.
                     string fmt; double before = BigTextures.Estimate(c, out fmt) / (1024.0 * 1024.0);
                     UnityEngine.Resources.UnloadAsset(c);

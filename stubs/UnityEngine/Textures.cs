@@ -17,6 +17,9 @@ namespace UnityEngine.Experimental.Rendering
         None, R8_UNorm, R8G8B8_SRGB, R8G8B8A8_SRGB, R8G8B8A8_UNorm, R16_UNorm, R16G16B16A16_SFloat,
         R32_SFloat, R32G32B32A32_SFloat, RGBA_DXT1_SRGB, RGBA_DXT5_SRGB, RGB_BC6H_UFloat, RGBA_BC7_SRGB, D32_SFloat
     }
+
+    [Flags]
+    public enum TextureCreationFlags { None = 0, MipChain = 1 }
 }
 
 namespace UnityEngine
@@ -156,10 +159,20 @@ namespace UnityEngine
 
     public sealed class Cubemap : Texture
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat;
             Init(width, width, 6, From(textureFormat), mipChain);
+        }
+
+        // format is the TextureFormat that makes this graphics format, or RGBA32 where none does.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Cubemap(int width, GraphicsFormat format, TextureCreationFlags flags)
+        {
+            this.format = ((TextureFormat[])Enum.GetValues(typeof(TextureFormat))).Where(f => From(f) == format)
+                .DefaultIfEmpty(TextureFormat.RGBA32).First();
+            Init(width, width, 6, format, (flags & TextureCreationFlags.MipChain) != 0);
         }
 
         public TextureFormat format { get; }
