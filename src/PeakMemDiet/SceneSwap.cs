@@ -41,7 +41,7 @@ namespace PeakMemDiet
                 new[] { typeof(string), typeof(bool), typeof(bool), typeof(float) }, null);
             if (target == null) { Log.Write("unload-before-load off: LoadingScreenHandler.LoadSceneProcess(string, bool, bool, float) not found"); return; }
             Patch(target);
-            Log.Write("unload-before-load: hooked " + "LoadingScreenHandler.LoadSceneProcess");
+            Log.Write("unload-before-load: hooked LoadingScreenHandler.LoadSceneProcess");
         }
 
         static void Patch(MethodInfo target)
